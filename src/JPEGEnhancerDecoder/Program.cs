@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+
+namespace JPEGEnhancerDecoder
+{
+    internal class Program
+    {
+        private const string folder = "OutPutUnzippedPatokaExtension";
+        
+        private static void Main(string[] args) {
+            if (!Directory.Exists(folder)) {
+                Directory.CreateDirectory(folder);
+            }
+            ProccessFileByArgs(args);
+        }
+
+        private static void ProccessFileByArgs(string[] args) {
+            foreach (var file in args) {
+                JustRunDecoder(file, folder);
+                Console.WriteLine();
+            }
+        }
+
+        private static void JustRunDecoder(string enhancedJPG, string outputFolder) {
+            // Steps must run in this order: the whole file is loaded, then headers, then the
+            // packed sections are consumed sequentially from the same stream position.
+            using (var decoder = new JPEGEnhancer.DCTCoeffDecoder(enhancedJPG, outputFolder)) {
+                decoder.ReadMergedDCAndACFromFileToMs();
+                decoder.ReadHeaders();
+                decoder.ReadBinaryAndDecodePPMOfEnhancedDCandACToMemoryStream();
+                decoder.DecodeDCAndACBinaryData();
+                decoder.WriteDCAndACToFile("DecodedEnhancedJPG");
+                
+                // Takes the file name after the last backslash and drops its last 4 characters;
+                // e.g. "dir\\img.xyzw" gives it=3, Substring(4, 12-7-3=2) → "im" + ... so the
+                // stored name is expected to end with a 4-character extension.
+                int it = enhancedJPG.LastIndexOf('\\');
+                decoder.CreateJPGFromTalbe(enhancedJPG.Substring(it + 1, enhancedJPG.Length - 7 - it) + "Unzipped.jpg");
+            }
+        }
+    }
+}
