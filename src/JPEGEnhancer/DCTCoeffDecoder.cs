@@ -41,9 +41,8 @@ namespace JPEGEnhancer
                 _DCmsBy2Bytes.Position = 0;
                 _ACmsBy2Bytes.Position = 0;
                 byte[] toRead = new byte[2];
-                // One DC followed by 63 AC values is written per block; the last two DC entries
-                // are not written.
-                for (int i = 0; i < _DCmsBy2Bytes.Length / 2 - 2; i++)
+                // One DC followed by 63 AC values is written per block.
+                for (int i = 0; i < _DCmsBy2Bytes.Length / 2; i++)
                 {
                     _DCmsBy2Bytes.Read(toRead, 0, 2);
                     fs.Write(toRead, 0, 2);
@@ -180,9 +179,9 @@ namespace JPEGEnhancer
         {
             byte[] dcData = new byte[2];
 
-            // Each stored DC is a difference subtracted from the previous DC, so a DC of 10
-            // followed by difference 3 gives 7.
-            short dc = (short)(_prevDC - signedDiff);
+            // Each stored DC is a difference added to the previous DC, so a DC of 10
+            // followed by difference 3 gives 13.
+            short dc = (short)(_prevDC + signedDiff);
             _prevDC = dc;
 
             dcData = BitConverter.GetBytes(dc);
