@@ -13,12 +13,12 @@ public class DecoderRunTest
             root = Path.GetDirectoryName(root);
         string data = Path.Combine(root, "tests", "data");
         string work = Directory.CreateTempSubdirectory().FullName;
-        File.Copy(Path.Combine(data, "colour.enh"), Path.Combine(work, "colour.enh"));
+        File.Copy(Path.Combine(data, "colour.enh"), Path.Combine(Directory.CreateDirectory(Path.Combine(work, "in")).FullName, "colour.enh"));
         File.Copy(Path.Combine(data, "gray.enh"), Path.Combine(work, "gray.enh"));
 
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = work };
         start.ArgumentList.Add(Path.Combine(root, "src", "JPEGEnhancerDecoder", "bin", "Debug", "net10.0", "JPEGEnhancerDecoder.dll"));
-        start.ArgumentList.Add("colour.enh");
+        start.ArgumentList.Add("in/colour.enh");
         start.ArgumentList.Add("gray.enh");
         start.Environment["PATH"] = Path.Combine(root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         using (Process program = Process.Start(start))
