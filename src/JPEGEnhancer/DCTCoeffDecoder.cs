@@ -11,7 +11,7 @@ namespace JPEGEnhancer
         readonly string _outputFolder;
         MemoryStream _finalMs = new MemoryStream();
         MemoryStream _decodedDCByPPM = new MemoryStream();
-        MemoryStream _decodedRunAndelSizeACByPPM = new MemoryStream();
+        MemoryStream _decodedRunAndSizeACByPPM = new MemoryStream();
         MemoryStream _DCbinDCMs = new MemoryStream();
         MemoryStream _ACLevelMs = new MemoryStream();
         MemoryStream _DCmsBy2Bytes = new MemoryStream();
@@ -59,7 +59,7 @@ namespace JPEGEnhancer
         public void DecodeDCAndACBinaryData()
         {
             ReadDCBinaryData(_decodedDCByPPM, _DCbinDCMs, _DCmsBy2Bytes);
-            ReadACBinaryData(_decodedRunAndelSizeACByPPM, _ACLevelMs, _ACmsBy2Bytes);
+            ReadACBinaryData(_decodedRunAndSizeACByPPM, _ACLevelMs, _ACmsBy2Bytes);
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace JPEGEnhancer
         {
             DecodePPMPart(_finalMs, _decodedDCByPPM);
             ReadBinaryData(_DCbinDCMs);
-            DecodePPMPart(_finalMs, _decodedRunAndelSizeACByPPM);
+            DecodePPMPart(_finalMs, _decodedRunAndSizeACByPPM);
             ReadBinaryData(_ACLevelMs);
         }
 
@@ -88,14 +88,14 @@ namespace JPEGEnhancer
             }
         }
 
-        public void CreateJPGFromTalbe(string decodedJpgPath)
+        public void CreateJPGFromTable(string decodedJpgPath)
         {
             string widthHeightColorQualitySpace(int index) => widthHeightIsColorQuality[index].ToString();
             // Colour flag 1 selects 3 components, anything else 1.
-            string chaeckColorSpaceType = widthHeightIsColorQuality[2] == 1 ? "3" : "1";
+            string colorSpaceType = widthHeightIsColorQuality[2] == 1 ? "3" : "1";
 
             string[] arguments = { "NotNecessaryArg", _outputFolder + "\\" + decodedJpgPath, widthHeightColorQualitySpace(0), widthHeightColorQualitySpace(1),
-                chaeckColorSpaceType, widthHeightColorQualitySpace(3), "EncCheckTwoBytes", "DecodedEnhancedJPG", "C:\\Solmenex\\Programming\\lab2\\test\\watch.pat"
+                colorSpaceType, widthHeightColorQualitySpace(3), "EncCheckTwoBytes", "DecodedEnhancedJPG", "C:\\Solmenex\\Programming\\lab2\\test\\watch.pat"
             };
 
             ExternalExeHelper.LaunchExecutableFile("JPGEnc.exe", arguments);
@@ -268,7 +268,7 @@ namespace JPEGEnhancer
         {
             _finalMs?.Dispose();
             _decodedDCByPPM?.Dispose();
-            _decodedRunAndelSizeACByPPM?.Dispose();
+            _decodedRunAndSizeACByPPM?.Dispose();
             _DCbinDCMs?.Dispose();
             _ACLevelMs?.Dispose();
             _ACmsBy2Bytes?.Dispose();

@@ -11,10 +11,10 @@ namespace JPEGEnhancerDecoder
             if (!Directory.Exists(folder)) {
                 Directory.CreateDirectory(folder);
             }
-            ProccessFileByArgs(args);
+            ProcessFileByArgs(args);
         }
 
-        private static void ProccessFileByArgs(string[] args) {
+        private static void ProcessFileByArgs(string[] args) {
             foreach (var file in args) {
                 JustRunDecoder(file, folder);
                 Console.WriteLine();
@@ -35,7 +35,7 @@ namespace JPEGEnhancerDecoder
                 // e.g. "dir\\img.jpg" gives it=3, Substring(4, 11-5-3=3) → "img", so the
                 // stored name is expected to end with a 4-character extension.
                 int it = enhancedJPG.LastIndexOfAny(new[] { '\\', '/' });
-                decoder.CreateJPGFromTalbe(enhancedJPG.Substring(it + 1, enhancedJPG.Length - 5 - it) + "Unzipped.jpg");
+                decoder.CreateJPGFromTable(enhancedJPG.Substring(it + 1, enhancedJPG.Length - 5 - it) + "Unzipped.jpg");
             }
         }
     }
