@@ -9,10 +9,10 @@ namespace JPEGEnhancer
     {
         readonly string _pathToEnhancedJPGName;
         readonly string _outputFolder;
-        MemoryStream _finalMs = new MemoryStream();
+        MemoryStream _enhancedFileMs = new MemoryStream();
         MemoryStream _decodedDCByPPM = new MemoryStream();
         MemoryStream _decodedRunAndSizeACByPPM = new MemoryStream();
-        MemoryStream _DCbinDCMs = new MemoryStream();
+        MemoryStream _DCBinaryMs = new MemoryStream();
         MemoryStream _ACLevelMs = new MemoryStream();
         MemoryStream _DCmsBy2Bytes = new MemoryStream();
         MemoryStream _ACmsBy2Bytes = new MemoryStream();
@@ -29,7 +29,7 @@ namespace JPEGEnhancer
 
         public void ReadMergedDCAndACFromFileToMs()
         {
-            JPEGReader.ReadFileToMSBy1Byte(_pathToEnhancedJPGName, _finalMs);
+            JPEGReader.ReadFileToMSBy1Byte(_pathToEnhancedJPGName, _enhancedFileMs);
         }
 
         public void WriteDCAndACToFile(string fileName)
@@ -58,7 +58,7 @@ namespace JPEGEnhancer
 
         public void DecodeDCAndACBinaryData()
         {
-            ReadDCBinaryData(_decodedDCByPPM, _DCbinDCMs, _DCmsBy2Bytes);
+            ReadDCBinaryData(_decodedDCByPPM, _DCBinaryMs, _DCmsBy2Bytes);
             ReadACBinaryData(_decodedRunAndSizeACByPPM, _ACLevelMs, _ACmsBy2Bytes);
         }
 
@@ -68,9 +68,9 @@ namespace JPEGEnhancer
         /// </summary>
         public void ReadBinaryAndDecodePPMOfEnhancedDCandACToMemoryStream()
         {
-            DecodePPMPart(_finalMs, _decodedDCByPPM);
-            ReadBinaryData(_DCbinDCMs);
-            DecodePPMPart(_finalMs, _decodedRunAndSizeACByPPM);
+            DecodePPMPart(_enhancedFileMs, _decodedDCByPPM);
+            ReadBinaryData(_DCBinaryMs);
+            DecodePPMPart(_enhancedFileMs, _decodedRunAndSizeACByPPM);
             ReadBinaryData(_ACLevelMs);
         }
 
@@ -82,7 +82,7 @@ namespace JPEGEnhancer
             for (int i = 0; i < 4; i++)
             {
                 var readHeader = new byte[2];
-                _finalMs.Read(readHeader, 0, 2);
+                _enhancedFileMs.Read(readHeader, 0, 2);
                 int readData = Convert.ToInt32(BitConverter.ToInt16(readHeader, 0));
                 widthHeightIsColorQuality[i] = readData;
             }
@@ -90,12 +90,12 @@ namespace JPEGEnhancer
 
         public void CreateJPGFromTable(string decodedJpgPath)
         {
-            string widthHeightColorQualitySpace(int index) => widthHeightIsColorQuality[index].ToString();
+            string HeaderAsText(int index) => widthHeightIsColorQuality[index].ToString();
             // Colour flag 1 selects 3 components, anything else 1.
             string colorSpaceType = widthHeightIsColorQuality[2] == 1 ? "3" : "1";
 
-            string[] arguments = { "NotNecessaryArg", _outputFolder + "\\" + decodedJpgPath, widthHeightColorQualitySpace(0), widthHeightColorQualitySpace(1),
-                colorSpaceType, widthHeightColorQualitySpace(3), "EncCheckTwoBytes", "DecodedEnhancedJPG", "C:\\Solmenex\\Programming\\lab2\\test\\watch.pat"
+            string[] arguments = { "NotNecessaryArg", _outputFolder + "\\" + decodedJpgPath, HeaderAsText(0), HeaderAsText(1),
+                colorSpaceType, HeaderAsText(3), "EncCheckTwoBytes", "DecodedEnhancedJPG", "C:\\Solmenex\\Programming\\lab2\\test\\watch.pat"
             };
 
             ExternalExeHelper.LaunchExecutableFile("JPGEnc.exe", arguments);
@@ -106,7 +106,7 @@ namespace JPEGEnhancer
             binaryStream.Position = 0;
             runAndLevelSize.Position = 0;
             int currentSizeRun;
-            int countOfUncodedACBlocks = 0;
+            int positionInBlock = 0;
             
             // The reader is built over _ACLevelMs directly, not over the binaryStream argument.
             using (var reader = new ByteStreamReader(_ACLevelMs))
@@ -119,25 +119,25 @@ namespace JPEGEnhancer
                         break;
                     else if (currentSizeRun == 255)
                     {
-                        FillBlock63ByZero(63 - countOfUncodedACBlocks, decodedMsBy2Bytes);
-                        countOfUncodedACBlocks = 0;
+                        FillBlock63ByZero(63 - positionInBlock, decodedMsBy2Bytes);
+                        positionInBlock = 0;
                     }
                     else
                     {
                         int numberOfZeroes = currentSizeRun;
                         FillBlock63ByZero(numberOfZeroes, decodedMsBy2Bytes);
-                        countOfUncodedACBlocks += numberOfZeroes;
+                        positionInBlock += numberOfZeroes;
                         // The counter tracks the position within the current 63-coefficient block,
                         // so it wraps at 63.
-                        countOfUncodedACBlocks %= 63;
+                        positionInBlock %= 63;
 
-                        short value = GetValueFromDCBinaryStream(reader, runAndLevelSize);
+                        short value = GetValueFromBinaryStream(reader, runAndLevelSize);
 
                         byte[] toWrite = new byte[2];
                         toWrite = BitConverter.GetBytes(value);
                         decodedMsBy2Bytes.Write(toWrite, 0, 2);
-                        countOfUncodedACBlocks++;
-                        countOfUncodedACBlocks %= 63;
+                        positionInBlock++;
+                        positionInBlock %= 63;
                     }
                 }
             }
@@ -159,7 +159,7 @@ namespace JPEGEnhancer
             using (ByteStreamReader reader = new ByteStreamReader(binaryStream))
             {
                 sizeOfDc.Position = 0;
-                short firstDC = GetValueFromDCBinaryStream(reader, sizeOfDc);
+                short firstDC = GetValueFromBinaryStream(reader, sizeOfDc);
                 _prevDC = firstDC;
                 byte[] toWrite = new byte[2];
                 toWrite = BitConverter.GetBytes(firstDC);
@@ -169,7 +169,7 @@ namespace JPEGEnhancer
                 // differences remain.
                 for (int i = 0; i < sizeOfDc.Length - 1; i++)
                 {
-                    short signedDiff = GetValueFromDCBinaryStream(reader, sizeOfDc);
+                    short signedDiff = GetValueFromBinaryStream(reader, sizeOfDc);
                     Write2ByteDCToMS(signedDiff, decodedMsBy2Bytes);
                 }
             }
@@ -188,19 +188,19 @@ namespace JPEGEnhancer
             decodedMsBy2Bytes.Write(dcData, 0, 2);
         }
 
-        private short GetValueFromDCBinaryStream(ByteStreamReader dcBinaryReader, Stream sizeOfDc)
+        private short GetValueFromBinaryStream(ByteStreamReader binaryReader, Stream sizes)
         {
-            int sizeOfEncodedDCCoeff = sizeOfDc.ReadByte();
+            int sizeOfEncodedCoeff = sizes.ReadByte();
 
             // Size 0 means the coefficient is zero and consumes no bits from the reader.
-            if (sizeOfEncodedDCCoeff == 0)
-                return (short)sizeOfEncodedDCCoeff;
+            if (sizeOfEncodedCoeff == 0)
+                return (short)sizeOfEncodedCoeff;
 
-            StringBuilder binaryView = new StringBuilder(sizeOfEncodedDCCoeff);
+            StringBuilder binaryView = new StringBuilder(sizeOfEncodedCoeff);
 
-            for (int i = 0; i < sizeOfEncodedDCCoeff; i++)
+            for (int i = 0; i < sizeOfEncodedCoeff; i++)
             {
-                binaryView.Append(dcBinaryReader.Read().ToString());
+                binaryView.Append(binaryReader.Read().ToString());
             }
 
             string binaryViewStr = binaryView.ToString();
@@ -235,20 +235,20 @@ namespace JPEGEnhancer
             // the first byte that is not 255.
             do
             {
-                currentByte = _finalMs.ReadByte();
+                currentByte = _enhancedFileMs.ReadByte();
             } while (currentByte == 255);
-            _finalMs.Position--;
+            _enhancedFileMs.Position--;
 
-            byte[] sizeOfWholeFile = new byte[4];
-            _finalMs.Read(sizeOfWholeFile, 0, 4);
+            byte[] sizeOfBinaryData = new byte[4];
+            _enhancedFileMs.Read(sizeOfBinaryData, 0, 4);
 
-            int sizeOfBinaryDataInBits = BitConverter.ToInt32(sizeOfWholeFile, 0);
+            int sizeOfBinaryDataInBits = BitConverter.ToInt32(sizeOfBinaryData, 0);
             // The length is stored in bits and rounded up to whole bytes; 13 bits → 2 bytes.
             int sizeOfBinaryDataIn8bitUnsigned = (int)Math.Ceiling(sizeOfBinaryDataInBits / 8.0);
 
             for (int i = 0; i < sizeOfBinaryDataIn8bitUnsigned; i++)
             {
-                memoryStreamWithBinaryData.WriteByte((byte)_finalMs.ReadByte());
+                memoryStreamWithBinaryData.WriteByte((byte)_enhancedFileMs.ReadByte());
             }
         }
 
@@ -266,10 +266,10 @@ namespace JPEGEnhancer
         /// </summary>
         public void Dispose()
         {
-            _finalMs?.Dispose();
+            _enhancedFileMs?.Dispose();
             _decodedDCByPPM?.Dispose();
             _decodedRunAndSizeACByPPM?.Dispose();
-            _DCbinDCMs?.Dispose();
+            _DCBinaryMs?.Dispose();
             _ACLevelMs?.Dispose();
             _ACmsBy2Bytes?.Dispose();
             _DCmsBy2Bytes?.Dispose();

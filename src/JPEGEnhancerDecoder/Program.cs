@@ -32,10 +32,10 @@ namespace JPEGEnhancerDecoder
                 decoder.WriteDCAndACToFile("DecodedEnhancedJPG");
                 
                 // Takes the file name after the last backslash or slash and drops its last 4 characters;
-                // e.g. "dir\\img.jpg" gives it=3, Substring(4, 11-5-3=3) → "img", so the
+                // e.g. "dir\\img.jpg" gives lastSeparator=3, Substring(4, 11-5-3=3) → "img", so the
                 // stored name is expected to end with a 4-character extension.
-                int it = enhancedJPG.LastIndexOfAny(new[] { '\\', '/' });
-                decoder.CreateJPGFromTable(enhancedJPG.Substring(it + 1, enhancedJPG.Length - 5 - it) + "Unzipped.jpg");
+                int lastSeparator = enhancedJPG.LastIndexOfAny(new[] { '\\', '/' });
+                decoder.CreateJPGFromTable(enhancedJPG.Substring(lastSeparator + 1, enhancedJPG.Length - 5 - lastSeparator) + "Unzipped.jpg");
             }
         }
     }
