@@ -83,8 +83,7 @@ namespace JPEGEnhancer
             {
                 var readHeader = new byte[2];
                 _enhancedFileMs.Read(readHeader, 0, 2);
-                int readData = Convert.ToInt32(BitConverter.ToInt16(readHeader, 0));
-                widthHeightIsColorQuality[i] = readData;
+                widthHeightIsColorQuality[i] = BitConverter.ToInt16(readHeader, 0);
             }
         }
 
@@ -133,8 +132,7 @@ namespace JPEGEnhancer
 
                         short value = GetValueFromBinaryStream(reader, runAndLevelSize);
 
-                        byte[] toWrite = new byte[2];
-                        toWrite = BitConverter.GetBytes(value);
+                        byte[] toWrite = BitConverter.GetBytes(value);
                         decodedMsBy2Bytes.Write(toWrite, 0, 2);
                         positionInBlock++;
                         positionInBlock %= 63;
@@ -161,8 +159,7 @@ namespace JPEGEnhancer
                 sizeOfDc.Position = 0;
                 short firstDC = GetValueFromBinaryStream(reader, sizeOfDc);
                 _prevDC = firstDC;
-                byte[] toWrite = new byte[2];
-                toWrite = BitConverter.GetBytes(firstDC);
+                byte[] toWrite = BitConverter.GetBytes(firstDC);
                 decodedMsBy2Bytes.Write(toWrite, 0, 2);
 
                 // The first size byte was already used for the first DC, so only Length - 1
@@ -177,14 +174,12 @@ namespace JPEGEnhancer
         
         private void Write2ByteDCToMS(short signedDiff, Stream decodedMsBy2Bytes)
         {
-            byte[] dcData = new byte[2];
-
             // Each stored DC is a difference added to the previous DC, so a DC of 10
             // followed by difference 3 gives 13.
             short dc = (short)(_prevDC + signedDiff);
             _prevDC = dc;
 
-            dcData = BitConverter.GetBytes(dc);
+            byte[] dcData = BitConverter.GetBytes(dc);
             decodedMsBy2Bytes.Write(dcData, 0, 2);
         }
 
@@ -194,18 +189,16 @@ namespace JPEGEnhancer
 
             // Size 0 means the coefficient is zero and consumes no bits from the reader.
             if (sizeOfEncodedCoeff == 0)
-                return (short)sizeOfEncodedCoeff;
+                return 0;
 
             StringBuilder binaryView = new StringBuilder(sizeOfEncodedCoeff);
 
             for (int i = 0; i < sizeOfEncodedCoeff; i++)
             {
-                binaryView.Append(binaryReader.Read().ToString());
+                binaryView.Append(binaryReader.Read());
             }
 
-            string binaryViewStr = binaryView.ToString();
-            short signedCoeff = ConvertToSignedCoef(binaryViewStr);
-            return signedCoeff;
+            return ConvertToSignedCoef(binaryView.ToString());
         }
 
         private short ConvertToSignedCoef(string binaryViewValue)
