@@ -107,8 +107,7 @@ namespace JPEGEnhancer
             int currentSizeRun;
             int positionInBlock = 0;
             
-            // The reader is built over _ACLevelMs directly, not over the binaryStream argument.
-            using (var reader = new ByteStreamReader(_ACLevelMs))
+            using (var reader = new ByteStreamReader(binaryStream))
             {
                 while (true)
                 {
